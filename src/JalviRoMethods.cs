@@ -105,6 +105,8 @@ namespace JalviRo
             {
                 // Response is null for failures with no HTTP reply, such as a timeout or a name
                 // lookup failure; in that case the method returns null.
+                // Disposed when the catch block ends, which closes the error reply and its stream.
+                using WebResponse errorResponse = WebEx.Response;
                 Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
                 OnLog(WebEx.ToString());
                 if (s != null)
@@ -181,6 +183,8 @@ namespace JalviRo
             }
             catch (WebException WebEx)
             {
+                // Disposed when the catch block ends, which closes the error reply and its stream.
+                using WebResponse errorResponse = WebEx.Response;
                 Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
                 OnLog(WebEx.ToString());
                 if (s != null)
@@ -249,6 +253,8 @@ namespace JalviRo
             }
             catch (WebException WebEx)
             {
+                // Disposed when the catch block ends, which closes the error reply and its stream.
+                using WebResponse errorResponse = WebEx.Response;
                 Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
                 OnLog(WebEx.ToString());
                 if (s != null)
