@@ -103,10 +103,10 @@ namespace JalviRo
             }
             catch (WebException WebEx)
             {
-                // Response is null for failures with no HTTP reply, such as a timeout or a name
-                // lookup failure; in that case the method returns null.
                 // Disposed when the catch block ends, which closes the error reply and its stream.
                 using WebResponse errorResponse = WebEx.Response;
+                // Response is null for failures with no HTTP reply, such as a timeout or a name
+                // lookup failure; in that case the method returns null.
                 Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
                 OnLog(WebEx.ToString());
                 if (s != null)
