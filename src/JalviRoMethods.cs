@@ -119,7 +119,7 @@ namespace JalviRo
                         var js = new JsonTextReader(new StringReader(content));
                         // An HTTP error body is parsed as well, so the caller gets the errors
                         // array, including can-be-forced, with Success false.
-                        var res = (Response)serializer.Deserialize<Response>(js);
+                        var res = serializer.Deserialize<Response>(js);
                         res.Success = false;
                         return res;
                     }
@@ -195,7 +195,7 @@ namespace JalviRo
                     {
                         var serializer = new JsonSerializer();
                         var js = new JsonTextReader(new StringReader(content));
-                        var res = (Response)serializer.Deserialize<Response>(js);
+                        var res = serializer.Deserialize<Response>(js);
                         res.Success = false;
                         return res;
                     }
@@ -265,7 +265,7 @@ namespace JalviRo
                     {
                         var serializer = new JsonSerializer();
                         var js = new JsonTextReader(new StringReader(content));
-                        var res = (Response)serializer.Deserialize<Response>(js);
+                        var res = serializer.Deserialize<Response>(js);
                         res.Success = false;
                         return res;
                     }
