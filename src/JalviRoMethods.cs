@@ -73,7 +73,7 @@ namespace JalviRo
                 // path has to be in one of the Init values.
                 string _ServicePoint = server + verify;
                 // The signature covers the endpoint path string, not the HTTP verb.
-                string _method = verify;
+                string _path = verify;
 
                 WebClient client = new WebClient();
                 client.Headers.Add("Accept", "application/vnd.api+json");
@@ -88,7 +88,7 @@ namespace JalviRo
                 // for example "1700000000_" + verify + "_{...}". The body sent must be the same
                 // string that was signed, so it cannot be re-serialized between here and the
                 // upload.
-                var data = unixTimestamp.ToString() + "_" + _method + "_" + resultJson;
+                var data = unixTimestamp.ToString() + "_" + _path + "_" + resultJson;
                 string _sign = HashHMACHex(key, data);
                 client.Headers.Add("sign", _sign);
                 client.Encoding = Encoding.UTF8;
@@ -163,7 +163,7 @@ namespace JalviRo
                 if (OnLog != null) OnLog("Request: " + jsonString);
 
                 string _ServicePoint = server + serve;
-                string _method = serve;
+                string _path = serve;
 
                 WebClient client = new WebClient();
                 client.Headers.Add("Accept", "application/vnd.api+json");
@@ -172,7 +172,7 @@ namespace JalviRo
                 client.Headers.Add("Cache-Control", "no-cache");
                 Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
                 client.Headers.Add("ts", unixTimestamp.ToString());
-                var data = unixTimestamp.ToString() + "_" + _method + "_" + jsonString;
+                var data = unixTimestamp.ToString() + "_" + _path + "_" + jsonString;
                 string _sign = HashHMACHex(key, data);
                 client.Headers.Add("sign", _sign);
                 client.Encoding = Encoding.UTF8;
@@ -234,7 +234,7 @@ namespace JalviRo
                 if (OnLog != null) OnLog("Request: " + jsonString);
 
                 string _ServicePoint = server + ret;
-                string _method = ret;
+                string _path = ret;
 
                 WebClient client = new WebClient();
                 client.Headers.Add("Accept", "application/vnd.api+json");
@@ -243,7 +243,7 @@ namespace JalviRo
                 client.Headers.Add("Cache-Control", "no-cache");
                 Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
                 client.Headers.Add("ts", unixTimestamp.ToString());
-                var data = unixTimestamp.ToString() + "_" + _method + "_" + jsonString;
+                var data = unixTimestamp.ToString() + "_" + _path + "_" + jsonString;
                 string _sign = HashHMACHex(key, data);
                 client.Headers.Add("sign", _sign);
                 client.Encoding = Encoding.UTF8;
