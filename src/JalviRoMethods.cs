@@ -92,10 +92,10 @@ namespace JalviRo
                 string _sign = HashHMACHex(key, data);
                 client.Headers.Add("sign", _sign);
                 client.Encoding = Encoding.UTF8;
-                string _NewData = client.UploadString(_ServicePoint, "POST", resultJson);
-                if (OnLog != null) OnLog("Response: "+_NewData);
+                string _reply = client.UploadString(_ServicePoint, "POST", resultJson);
+                if (OnLog != null) OnLog("Response: "+_reply);
 
-                var js = new JsonTextReader(new StringReader(_NewData));
+                var js = new JsonTextReader(new StringReader(_reply));
                 var res = serializer.Deserialize<Response>(js);
                 // Success is set after deserializing because it is not part of the service's JSON.
                 res.Success = true;
@@ -176,8 +176,8 @@ namespace JalviRo
                 string _sign = HashHMACHex(key, data);
                 client.Headers.Add("sign", _sign);
                 client.Encoding = Encoding.UTF8;
-                string _NewData = client.UploadString(_ServicePoint, "PATCH", jsonString);
-                OnLog(_NewData);
+                string _reply = client.UploadString(_ServicePoint, "PATCH", jsonString);
+                OnLog(_reply);
                 // The reply body is only logged; data and errors stay null on success.
                 return new Response() { Success = true };
             }
@@ -247,8 +247,8 @@ namespace JalviRo
                 string _sign = HashHMACHex(key, data);
                 client.Headers.Add("sign", _sign);
                 client.Encoding = Encoding.UTF8;
-                string _NewData = client.UploadString(_ServicePoint, "PATCH", jsonString);
-                OnLog(_NewData);
+                string _reply = client.UploadString(_ServicePoint, "PATCH", jsonString);
+                OnLog(_reply);
                 return new Response() { Success = true };
             }
             catch (WebException WebEx)
