@@ -82,7 +82,7 @@ namespace JalviRo
                 client.Headers.Add("Cache-Control", "no-cache");
                 // Whole seconds since the Unix epoch in UTC, with the fraction truncated. The same
                 // value goes into the "ts" header and into the signed text.
-                Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+                Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(DateTime.UnixEpoch)).TotalSeconds;
                 client.Headers.Add("ts", unixTimestamp.ToString());
                 // The signed text is timestamp, "_", endpoint path, "_", then the exact JSON body,
                 // for example "1700000000_" + verify + "_{...}". The body sent must be the same
@@ -170,7 +170,7 @@ namespace JalviRo
                 client.Headers.Add("deskuid", desk);
                 client.Headers.Add("Content-Type", "application/vnd.api+json");
                 client.Headers.Add("Cache-Control", "no-cache");
-                Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+                Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(DateTime.UnixEpoch)).TotalSeconds;
                 client.Headers.Add("ts", unixTimestamp.ToString());
                 var data = unixTimestamp.ToString() + "_" + _path + "_" + jsonString;
                 string _sign = HashHMACHex(key, data);
@@ -241,7 +241,7 @@ namespace JalviRo
                 client.Headers.Add("deskuid", desk);
                 client.Headers.Add("Content-Type", "application/vnd.api+json");
                 client.Headers.Add("Cache-Control", "no-cache");
-                Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+                Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(DateTime.UnixEpoch)).TotalSeconds;
                 client.Headers.Add("ts", unixTimestamp.ToString());
                 var data = unixTimestamp.ToString() + "_" + _path + "_" + jsonString;
                 string _sign = HashHMACHex(key, data);
