@@ -103,11 +103,9 @@ namespace JalviRo
             }
             catch (WebException WebEx)
             {
-                // Disposed when the catch block ends, which closes the error reply and its stream.
-                using WebResponse errorResponse = WebEx.Response;
                 // Response is null for failures with no HTTP reply, such as a timeout or a name
                 // lookup failure; in that case the method returns null.
-                Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
+                using Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
                 OnLog(WebEx.ToString());
                 if (s != null)
                 {
@@ -183,9 +181,7 @@ namespace JalviRo
             }
             catch (WebException WebEx)
             {
-                // Disposed when the catch block ends, which closes the error reply and its stream.
-                using WebResponse errorResponse = WebEx.Response;
-                Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
+                using Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
                 OnLog(WebEx.ToString());
                 if (s != null)
                 {
@@ -253,9 +249,7 @@ namespace JalviRo
             }
             catch (WebException WebEx)
             {
-                // Disposed when the catch block ends, which closes the error reply and its stream.
-                using WebResponse errorResponse = WebEx.Response;
-                Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
+                using Stream s = WebEx.Response == null ? null : WebEx.Response.GetResponseStream();
                 OnLog(WebEx.ToString());
                 if (s != null)
                 {
